@@ -1,0 +1,115 @@
+using System;
+using System.Configuration;
+using System.Diagnostics;
+using System.Reflection;
+using System.Security;
+using System.Security.Principal;
+using System.Threading;
+using Microsoft.Win32;
+using Process = System.Diagnostics.Process;
+
+//// ReSharper disable once CheckNamespace
+namespace Ralleza.Uninstall
+{
+    internal class Program
+    {
+        static Mutex _instanceMutex;
+
+        /// <summary>The main entry point for the application.</summary>
+        [STAThread]
+        private static void Main(string[] args)
+        {
+            try
+            {
+                //run only one instance
+                bool isCreatedNew;
+                // The "Local\" prefix scopes the mutex to the current session, so one copy can run
+                // in each logged-on session.
+                _instanceMutex = new Mutex(true, @"Local\" + Assembly.GetExecutingAssembly().GetType().GUID, out isCreatedNew);
+                if (!isCreatedNew)
+                {
+                    // Cleared because this process does not own the mutex.
+                    _instanceMutex = null;
+                    return;
+                }
+            
+                //kill process garroza
+                var processes = Process.GetProcessesByName("Garroza");
+                foreach (var p in processes)
+                {
+                    p.Kill();
+                    // Only the first matching process is killed; any others keep running.
+                    break;
+                }
+
+                //delete autorun registry
+                var regKey1 = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
+                if (regKey1 != null)
+                {
+                    // Passing false means a missing value is not an error.
+                    regKey1.DeleteValue("Garrozaapp", false);
+                }
+
+                //delete uninstall registry
+                var regKey2 = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall");
+                if (regKey2 != null)
+                {
+                    string[] subKeyNames = regKey2.GetSubKeyNames();
+                    foreach (string keyName in subKeyNames)
+                    {
+                        RegistryKey regKey = regKey2.OpenSubKey(keyName, true);
+                        if (regKey != null)
+                        {
+                            object appName = regKey.GetValue("DisplayName");
+                            // A null NamePrefix setting adds nothing, so the name must then be
+                            // exactly "Garroza".
+                            if (appName != null && appName.ToString() == @"Garroza" + ConfigurationManager.AppSettings["NamePrefix"])
+                            {
+                                // Only the text after the first '#' is passed on; without a '#' no
+                                // dialog is started.
+                                string[] parts = (regKey.GetValue("ShortcutAppId") as string)?.Split('#');
+                                string file = parts != null && parts.Length > 1 ? parts[1] : null;
+                                if (!string.IsNullOrEmpty(file))
+                                {
+                                    var p = new Process
+                                    {
+                                        StartInfo =
+                                        {
+                                            WindowStyle = ProcessWindowStyle.Hidden,
+                                            FileName = "rundll32.exe",
+                                            Arguments = $@"dfshim.dll,ShArpMaintain {file}",
+                                            UseShellExecute = false
+                                        }
+                                    };
+                                    // The helper does not wait for the removal dialog; it can exit
+                                    // while the dialog is still open.
+                                    p.Start();
+                                }
+                                // The search stops at the first matching entry, even when no
+                                // dialog was started.
+                                break;
+                            }
+                        }
+                    }
+                }
+
+                // An exception skips this call; the mutex is then released only when the process
+                // exits.
+                ReleaseMutex();
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        private static void ReleaseMutex()
+        {
+            if (_instanceMutex != null)
+            {
+                _instanceMutex.ReleaseMutex();
+                _instanceMutex.Close();
+                _instanceMutex = null;
+            }
+        }
+    }
+}
