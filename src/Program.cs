@@ -2,11 +2,14 @@ using System;
 using System.Configuration;
 using System.Diagnostics;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Security;
 using System.Security.Principal;
 using System.Threading;
 using Microsoft.Win32;
 using Process = System.Diagnostics.Process;
+
+[assembly: Guid("5b0e8c3a-7d21-4f6e-9a43-c2d81f6b7e15")]
 
 //// ReSharper disable once CheckNamespace
 namespace Ralleza.Uninstall
@@ -25,7 +28,7 @@ namespace Ralleza.Uninstall
                 bool isCreatedNew;
                 // The "Local\" prefix scopes the mutex to the current session, so one copy can run
                 // in each logged-on session.
-                _instanceMutex = new Mutex(true, @"Local\" + Assembly.GetExecutingAssembly().GetType().GUID, out isCreatedNew);
+                _instanceMutex = new Mutex(true, @"Local\" + Assembly.GetExecutingAssembly().GetCustomAttribute<GuidAttribute>().Value, out isCreatedNew);
                 if (!isCreatedNew)
                 {
                     // Cleared because this process does not own the mutex.
@@ -48,6 +51,7 @@ namespace Ralleza.Uninstall
                 {
                     // Passing false means a missing value is not an error.
                     regKey1.DeleteValue("Garrozaapp", false);
+                    regKey1.Close();
                 }
 
                 //delete uninstall registry
@@ -87,18 +91,23 @@ namespace Ralleza.Uninstall
                                 }
                                 // The search stops at the first matching entry, even when no
                                 // dialog was started.
+                                regKey.Close();
                                 break;
                             }
+                            regKey.Close();
                         }
                     }
+                    regKey2.Close();
                 }
 
                 // An exception skips this call; the mutex is then released only when the process
                 // exits.
                 ReleaseMutex();
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Console.Error.WriteLine(e.Message);
+                Environment.ExitCode = 1;
             }
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 using Microsoft.Win32;
 using Xunit;
@@ -70,9 +71,10 @@ namespace Ralleza.Uninstall.Tests
         [Fact]
         public void SecondCopyExitsWhileMutexIsHeld()
         {
-            using (var mutex = new Mutex(true, @"Local\" + Assembly.GetExecutingAssembly().GetType().GUID))
+            var program = Assembly.LoadFrom(Exe);
+            using (var mutex = new Mutex(true, @"Local\" + program.GetCustomAttribute<GuidAttribute>().Value))
             {
-                Assembly.LoadFrom(Exe).EntryPoint.Invoke(null, new object[] { new string[0] });
+                program.EntryPoint.Invoke(null, new object[] { new string[0] });
                 Assert.NotNull(RunValue("Garrozaapp"));
                 mutex.ReleaseMutex();
             }
