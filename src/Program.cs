@@ -46,22 +46,22 @@ namespace Ralleza.Uninstall
                 }
 
                 //delete autorun registry
-                var regKey1 = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
-                if (regKey1 != null)
+                var runKey = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
+                if (runKey != null)
                 {
                     // Passing false means a missing value is not an error.
-                    regKey1.DeleteValue("Garrozaapp", false);
-                    regKey1.Close();
+                    runKey.DeleteValue("Garrozaapp", false);
+                    runKey.Close();
                 }
 
                 //delete uninstall registry
-                var regKey2 = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall");
-                if (regKey2 != null)
+                var uninstallKey = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall");
+                if (uninstallKey != null)
                 {
-                    string[] subKeyNames = regKey2.GetSubKeyNames();
+                    string[] subKeyNames = uninstallKey.GetSubKeyNames();
                     foreach (string keyName in subKeyNames)
                     {
-                        RegistryKey regKey = regKey2.OpenSubKey(keyName, true);
+                        RegistryKey regKey = uninstallKey.OpenSubKey(keyName, true);
                         if (regKey != null)
                         {
                             object appName = regKey.GetValue("DisplayName");
@@ -97,7 +97,7 @@ namespace Ralleza.Uninstall
                             regKey.Close();
                         }
                     }
-                    regKey2.Close();
+                    uninstallKey.Close();
                 }
 
                 // An exception skips this call; the mutex is then released only when the process
